@@ -162,6 +162,7 @@ namespace RedDead2UnofficialGuide.View
 
                     // Apply the saved zoom level and scroll position to the image
                     zoomGrid.LayoutTransform = new ScaleTransform(zoomLevel, zoomLevel);
+                    mapsImage.ZoomScale = zoomLevel;
                     scrollViewer.ScrollToHorizontalOffset(scrollHorizontal);
                     scrollViewer.ScrollToVerticalOffset(scrollVertical);
                 }

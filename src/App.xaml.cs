@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace RedDead2UnofficialGuide
+{
+    public partial class App : Application
+    {
+    }
+}
