@@ -28,6 +28,10 @@ namespace RedDead2UnofficialGuide.CustomControls
         protected override void OnMouseMove(MouseEventArgs e)
         {
             base.OnMouseMove(e);
+            if (!IsMouseCaptured)
+            {
+                return;
+            }
 
             DependencyObject scrollViewer = VisualTreeHelper.GetParent(this);
             while (scrollViewer != null && !(scrollViewer is ScrollViewer))
@@ -35,7 +39,7 @@ namespace RedDead2UnofficialGuide.CustomControls
                 scrollViewer = VisualTreeHelper.GetParent(scrollViewer);
             }
 
-            if (IsMouseCaptured && scrollViewer is ScrollViewer viewer)
+            if (scrollViewer is ScrollViewer viewer)
             {
                 // The drag in image units times the zoom is the drag on screen, e.g. 10 units at
                 // 2.0 scrolls back 20 pixels, which brings the grabbed point under the pointer.
