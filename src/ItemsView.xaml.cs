@@ -134,6 +134,7 @@ namespace RedDead2UnofficialGuide.View
                     }
                     catch (Exception ex)
                     {
+                        connection?.Close();
                         MessageBox.Show("Error fetching items data: " + ex.Message);
                     }
                 }
@@ -203,6 +204,7 @@ namespace RedDead2UnofficialGuide.View
                     }
                     catch (Exception ex)
                     {
+                        connection?.Close();
                         MessageBox.Show("Error fetching items data: " + ex.Message);
                     }
                 }

@@ -144,6 +144,7 @@ namespace RedDead2UnofficialGuide.View
                     }
                     catch (Exception ex)
                     {
+                        connection?.Close();
                         MessageBox.Show("Error fetching map data: " + ex.Message);
                         // Leaves the earlier image and zoom as they are when loading fails.
                         return;
@@ -259,7 +260,7 @@ namespace RedDead2UnofficialGuide.View
                 string selectedMap = ((DataRowView)mapsComboBox.SelectedItem)["Name"].ToString();
 
                 // Save the zoom level and scroll position for the current map
-                mapZoomData[selectedMap] = (zoomGrid.LayoutTransform.Value.M11, scrollViewer.HorizontalOffset, scrollViewer.VerticalOffset);
+                mapZoomData[selectedMap] = (zoomGrid.LayoutTransform.Value.M11, mousePosition.X, mousePosition.Y);
             }
 
             // Stops the ScrollViewer's own wheel scrolling from acting on top of the zoom.

@@ -123,6 +123,7 @@ namespace RedDead2UnofficialGuide.View
                     }
                     catch (Exception ex)
                     {
+                        connection?.Close();
                         MessageBox.Show("Error fetching map data: " + ex.Message);
                         // The previous image and zoom stay on screen when loading fails.
                         return;
@@ -235,7 +236,7 @@ namespace RedDead2UnofficialGuide.View
                 string selectedMap = ((DataRowView)mapsComboBox.SelectedItem)["Name"].ToString();
 
                 // Save the zoom level and scroll position for the current map
-                mapZoomData[selectedMap] = (zoomGrid.LayoutTransform.Value.M11, scrollViewer.HorizontalOffset, scrollViewer.VerticalOffset);
+                mapZoomData[selectedMap] = (zoomGrid.LayoutTransform.Value.M11, mousePosition.X, mousePosition.Y);
             }
 
             // Keeps the ScrollViewer from also scrolling on the same wheel event.
