@@ -215,7 +215,7 @@ namespace RedDead2UnofficialGuide.View
         /// Clears the placeholder only while it is still unchanged, so text the user typed is kept
         /// on later focus.
         /// </summary>
-        private void textSubject_GotFocus(object sender, RoutedEventArgs e)
+        private void SearchBox_GotFocus(object sender, RoutedEventArgs e)
         {
             if (SearchBox.Text == "Search...")
             {
