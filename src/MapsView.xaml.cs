@@ -195,8 +195,6 @@ namespace RedDead2UnofficialGuide.View
                 return;
             }
 
-            ScrollViewer scrollViewer = sender as ScrollViewer;
-
             // Increase or decrease the zoom level based on the mouse wheel delta
             if (e.Delta > 0)
             {
