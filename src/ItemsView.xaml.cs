@@ -107,22 +107,22 @@ namespace RedDead2UnofficialGuide.View
                                 // Every row needs a non-null blob in Data, or this cast throws and
                                 // the catch below shows a message box.
                                 byte[] imageData = (byte[])row["Data"];
-                                BitmapImage itemsImageSource = new BitmapImage();
+                                BitmapImage itemImageSource = new BitmapImage();
                                 using (MemoryStream stream = new MemoryStream(imageData))
                                 {
                                     stream.Position = 0; // Set the position to the beginning of the stream
-                                    itemsImageSource.BeginInit();
+                                    itemImageSource.BeginInit();
                                     // OnLoad decodes the whole image in EndInit, so the bitmap
                                     // stays valid after the using block disposes the stream.
-                                    itemsImageSource.CacheOption = BitmapCacheOption.OnLoad;
-                                    itemsImageSource.StreamSource = stream;
-                                    itemsImageSource.EndInit();
+                                    itemImageSource.CacheOption = BitmapCacheOption.OnLoad;
+                                    itemImageSource.StreamSource = stream;
+                                    itemImageSource.EndInit();
                                 }
 
-                                Image itemsImage = new Image();
-                                itemsImage.Source = itemsImageSource;
-                                itemsImage.Margin = new Thickness(5);
-                                dataContainer.Children.Add(itemsImage);
+                                Image itemImage = new Image();
+                                itemImage.Source = itemImageSource;
+                                itemImage.Margin = new Thickness(5);
+                                dataContainer.Children.Add(itemImage);
                             }
 
                             // Replaces the whole list, so results from an earlier category or
@@ -179,20 +179,20 @@ namespace RedDead2UnofficialGuide.View
                             foreach (DataRow row in dataTable.Rows)
                             {
                                 byte[] imageData = (byte[])row["Data"];
-                                BitmapImage itemsImageSource = new BitmapImage();
+                                BitmapImage itemImageSource = new BitmapImage();
                                 using (MemoryStream stream = new MemoryStream(imageData))
                                 {
                                     stream.Position = 0; // Set the position to the beginning of the stream
-                                    itemsImageSource.BeginInit();
-                                    itemsImageSource.CacheOption = BitmapCacheOption.OnLoad;
-                                    itemsImageSource.StreamSource = stream;
-                                    itemsImageSource.EndInit();
+                                    itemImageSource.BeginInit();
+                                    itemImageSource.CacheOption = BitmapCacheOption.OnLoad;
+                                    itemImageSource.StreamSource = stream;
+                                    itemImageSource.EndInit();
                                 }
 
-                                Image itemsImage = new Image();
-                                itemsImage.Source = itemsImageSource;
-                                itemsImage.Margin = new Thickness(5);
-                                dataContainer.Children.Add(itemsImage);
+                                Image itemImage = new Image();
+                                itemImage.Source = itemImageSource;
+                                itemImage.Margin = new Thickness(5);
+                                dataContainer.Children.Add(itemImage);
                             }
 
                             itemsImage.Content = dataContainer;
