@@ -165,7 +165,7 @@ namespace RedDead2UnofficialGuide.View
 
 
                 zoomGrid.LayoutTransform = new ScaleTransform(scale, scale);
-                mapsImage.ZoomScale = zoomGrid.LayoutTransform.Value.M11;
+                mapsImage.ZoomScale = scale;
             }
         }
 
